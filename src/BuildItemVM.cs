@@ -527,7 +527,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                 string path = Path.GetDirectoryName(BuildAbcFile);
                 Debug.Assert(path != null);
 
-                Process.Start(path);
+                System.Diagnostics.Process.Start(path);
             }
             catch (Exception ex)
             {

@@ -32,7 +32,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
     }
 
 
-    static class PkgCmdIDList
+    static class PkgCmdID
     {
         public const int cmdidAutoBuildToolWindow = 0x0101;
 
