@@ -49,6 +49,45 @@ namespace Garvotia.MelraVia.BuildControl.Tests
                 "\tEndGlobalSection\r\nEndGlobal\r\n";
         }
 
+        /// <summary>
+        /// An MSBuild project that needs no package: its Build target writes
+        /// bin/$(Configuration)/{name}.dll and warns AB0001, with the extra tasks given.
+        /// </summary>
+        public static string Project(string name, string extraTasks = "")
+        {
+            return "<Project DefaultTargets='Build'>\n" +
+                "  <Target Name='Build'>\n" +
+                "    <Warning Text='Something odd, really' Code='AB0001' File='" + name + ".cs' />\n" + extraTasks +
+                "    <MakeDir Directories='bin/$(Configuration)' />\n" +
+                "    <WriteLinesToFile File='bin/$(Configuration)/" + name + ".dll' Lines='$(Configuration)' Overwrite='true' />\n" +
+                "  </Target>\n" +
+                "  <Target Name='Rebuild' DependsOnTargets='Build' />\n" +
+                "</Project>\n";
+        }
+
+        /// <summary>
+        /// Product.abc with one subsystem S and one module M holding the given components; each
+        /// gets its build.abc with the given inner XML, a solution and a project from Project().
+        /// </summary>
+        public RootFile WriteProduct(IBuildControlReporter reporter, params (string Name, string Inner, string ExtraTasks)[] components)
+        {
+            Write("Product.abc", "<Root Installer='Installer/Product.wxs'><Subsystem Name='S' /></Root>");
+            Write("S/build.abc", "<Subsystem><Module Name='M' /></Subsystem>");
+            var module = "";
+            for (int i = 0; i < components.Length; i++)
+            {
+                var (name, inner, extraTasks) = components[i];
+                module += $"<Component Name='{name}' />";
+                Write($"S/M/{name}/build.abc", $"<Component Solution='{name}.sln'>{inner}</Component>");
+                Write($"S/M/{name}/{name}.sln", Solution(($"src\\{name}.proj", $"{{00000000-0000-0000-0000-00000000000{i + 1}}}")));
+                Write($"S/M/{name}/src/{name}.proj", Project(name, extraTasks));
+            }
+            Write("S/M/build.abc", $"<Module>{module}</Module>");
+            var root = new RootFile();
+            root.Read(BasePath, "Product.abc", reporter);
+            return root;
+        }
+
         public void Dispose()
         {
             try
