@@ -14,8 +14,8 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         }
 
         /// <summary>
-        /// Returns whether writing the solution changed anything. The log and the status bar are
-        /// updated before and after, so a slow write shows as in progress.
+        /// Returns whether the solution is in place, written or already current. The log and the
+        /// status bar are updated before and after, so a slow write shows as in progress.
         /// </summary>
         protected override bool PrepareSolution()
         {
