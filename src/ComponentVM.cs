@@ -48,8 +48,8 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             }
             if (string.IsNullOrEmpty(this.m_selectedConfiguration))
             {
-                this.m_selectedConfiguration = this.Configurations.FirstOrDefault(c => c == "Debug") ??
-                                   this.Configurations.FirstOrDefault();
+                this.m_selectedConfiguration = this.Configurations?.FirstOrDefault(c => c == "Debug") ??
+                                   this.Configurations?.FirstOrDefault();
             }
         }
 

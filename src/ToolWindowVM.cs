@@ -76,6 +76,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         internal void Initialize()
         {
             m_settings.SettingsChanged += OnSettingsChanged;
+            UseBuiltinLog = !m_settings.UseVisualStudioOutputLog;
             LoadBuildTree();
         }
 
@@ -897,7 +898,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                 ForceMoveLockedFiles = m_settings.ForceMoveLockedFiles,
                 AllowOutOfOrderBuildDependencies = !m_settings.StopOnOutOfOrderBuildDefinition,
                 Target = "Debug",
-                CollectWarningStats = true
+                CollectWarningStats = m_settings.CollectWarningStats
             };
             result.ToolsVersion = GetVisualStudioVersion();
             // Outside a build m_cancellation is null, and the arguments then carry no cancellation
@@ -914,12 +915,12 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             var dte = Package.GetDTE();
             var version = dte.Version;
             int iVersion;
-            if (int.TryParse(version, out iVersion))
+            // DTE.Version reads like "17.0"; its major part is the tools version.
+            if (int.TryParse(version.Split('.')[0], out iVersion))
             {
                 return iVersion;
             }
-            // If the DTE version string does not parse as a whole number, 14 is used as the tools
-            // version.
+            // If the major part does not parse as a whole number, 14 is used as the tools version.
             return 14;
         }
 
