@@ -46,15 +46,26 @@ namespace Garvotia.MelraVia.BuildControl
         }
 
         /// <summary>
-        /// Sets the location of a child unit that lives in the folder <paramref name="name"/> under
-        /// this unit's folder.
+        /// Reads the unit's build file and the units below it.
         /// </summary>
-        protected void PlaceChild(BuildControlUnit child, string name)
+        internal abstract void Read(IBuildControlReporter reporter);
+
+        /// <summary>
+        /// Reads the child units that the elements <paramref name="childName"/> name, each in the
+        /// folder of that name under this unit's folder.
+        /// </summary>
+        protected List<T> ReadChildren<T>(XElement element, string childName, IBuildControlReporter reporter)
+            where T : BuildControlUnit, new()
         {
-            child.Name = name;
-            child.SetLocation(BasePath,
-                string.IsNullOrEmpty(LocalPath) ? name : Path.Combine(LocalPath, name),
-                Path.Combine(Folder, name, UnitFileName));
+            return ChildNames(element, childName).Select(name =>
+            {
+                var child = new T { Name = name };
+                child.SetLocation(BasePath,
+                    string.IsNullOrEmpty(LocalPath) ? name : Path.Combine(LocalPath, name),
+                    Path.Combine(Folder, name, UnitFileName));
+                child.Read(reporter);
+                return child;
+            }).ToList();
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace Garvotia.MelraVia.BuildControl
         /// <summary>The warnings and errors of the last build that collected them; null before that.</summary>
         public WarningStats WarningStatistics { get; private set; }
 
-        internal void Read(IBuildControlReporter reporter)
+        internal override void Read(IBuildControlReporter reporter)
         {
             var element = Load(reporter);
             if (element == null) return;

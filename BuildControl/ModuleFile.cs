@@ -13,17 +13,11 @@ namespace Garvotia.MelraVia.BuildControl
         /// <summary>The module's folder/Name.sln.</summary>
         public override string SolutionFile => Path.Combine(Folder, Name + ".sln");
 
-        internal void Read(IBuildControlReporter reporter)
+        internal override void Read(IBuildControlReporter reporter)
         {
             var element = Load(reporter);
-            if (element == null) return;
-            foreach (var name in ChildNames(element, "Component"))
-            {
-                var component = new ComponentFile();
-                PlaceChild(component, name);
-                component.Read(reporter);
-                Components.Add(component);
-            }
+            if (element != null)
+                Components.AddRange(ReadChildren<ComponentFile>(element, "Component", reporter));
         }
 
         internal override IEnumerable<ComponentFile> AllComponents() => Components;

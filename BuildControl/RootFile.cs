@@ -27,16 +27,15 @@ namespace Garvotia.MelraVia.BuildControl
             basePath = Path.GetFullPath(basePath);
             Name = Path.GetFileNameWithoutExtension(fileName);
             SetLocation(basePath, "", Path.Combine(basePath, fileName));
+            Read(reporter);
+        }
+
+        internal override void Read(IBuildControlReporter reporter)
+        {
             var element = Load(reporter);
             if (element == null) return;
             Installer = (string)element.Attribute("Installer");
-            foreach (var name in ChildNames(element, "Subsystem"))
-            {
-                var subsystem = new SubsystemFile();
-                PlaceChild(subsystem, name);
-                subsystem.Read(reporter);
-                Subsystems.Add(subsystem);
-            }
+            Subsystems.AddRange(ReadChildren<SubsystemFile>(element, "Subsystem", reporter));
         }
 
         /// <summary>

@@ -14,17 +14,11 @@ namespace Garvotia.MelraVia.BuildControl
         /// <summary>BasePath/LocalPath/LocalPath.sln.</summary>
         public override string SolutionFile => Path.Combine(BasePath, LocalPath, LocalPath + ".sln");
 
-        internal void Read(IBuildControlReporter reporter)
+        internal override void Read(IBuildControlReporter reporter)
         {
             var element = Load(reporter);
-            if (element == null) return;
-            foreach (var name in ChildNames(element, "Module"))
-            {
-                var module = new ModuleFile();
-                PlaceChild(module, name);
-                module.Read(reporter);
-                Modules.Add(module);
-            }
+            if (element != null)
+                Modules.AddRange(ReadChildren<ModuleFile>(element, "Module", reporter));
         }
 
         internal override IEnumerable<ComponentFile> AllComponents() => Modules.SelectMany(m => m.AllComponents());
