@@ -108,10 +108,11 @@ namespace Garvotia.MelraVia.BuildControl
             var arguments = $"\"{SolutionFile}\" -restore -nologo -nodeReuse:false -t:{(args.ForceRebuild ? "Rebuild" : "Build")} " +
                 $"\"-p:Configuration={configuration}\" -p:VisualStudioVersion={args.ToolsVersion}.0 -v:{verbosity}";
             var stats = new WarningStats(Name);
+            var msbuild = ToolRunner.MSBuildPath;
             int exitCode;
             try
             {
-                exitCode = ToolRunner.Run(ToolRunner.MSBuildPath, arguments, Folder, line =>
+                exitCode = ToolRunner.Run(msbuild, arguments, Folder, line =>
                 {
                     var entry = stats.Add(line);
                     if (entry?.Severity == WarningStats.Error)
@@ -124,7 +125,7 @@ namespace Garvotia.MelraVia.BuildControl
             }
             catch (Win32Exception ex)
             {
-                reporter.ReportError("Unable to start {0}: {1}", ToolRunner.MSBuildPath, ex.Message);
+                reporter.ReportError("Unable to start {0}: {1}", msbuild, ex.Message);
                 return false;
             }
             if (args.CollectWarningStats)

@@ -35,6 +35,22 @@ namespace Garvotia.MelraVia.BuildControl.Tests
         }
 
         [Fact]
+        public void DependenciesEditedSinceLoadingCount()
+        {
+            using (var tree = new TestTree())
+            {
+                var reporter = new RecordingReporter();
+                var root = tree.WriteProduct(reporter, ("Common", "", ""), ("Parser", "", ""));
+                tree.Write("S/M/Parser/build.abc", "<Component Solution='Parser.sln'>" + DependsOn("Common") + "</Component>");
+
+                Assert.True(root.ReadAndAnalyzeDepenencies(null, new BuildControlArguments(), reporter, reporter));
+
+                var components = root.Subsystems[0].Modules[0].Components;
+                Assert.Equal(new[] { components[0] }, components[1].Dependencies);
+            }
+        }
+
+        [Fact]
         public void ADependencyAfterItsDependentIsRefusedUnlessAllowed()
         {
             var refused = Analyze(false, ("Parser", DependsOn("Common"), ""), ("Common", "", ""));
