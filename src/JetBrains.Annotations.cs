@@ -170,6 +170,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Parameter)]
     public sealed class AspMvcActionSelectorAttribute : Attribute
     { }
+
     /// <summary>
     /// Indicates that the marked symbol is used implicitly (e.g. via reflection, in external
     /// library), so this symbol will not be marked as unused (as well as by other usage
