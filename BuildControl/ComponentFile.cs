@@ -196,7 +196,5 @@ namespace Garvotia.MelraVia.BuildControl
                 return false;
             }
         }
-
-        private static string ToLocalSeparators(string path) => path.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar);
     }
 }

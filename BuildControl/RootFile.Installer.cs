@@ -18,7 +18,7 @@ namespace Garvotia.MelraVia.BuildControl
     {
         private static readonly XNamespace s_wix = "http://schemas.microsoft.com/wix/2006/wi";
 
-        private string InstallerSource => Path.Combine(BasePath, Installer.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar));
+        private string InstallerSource => Path.Combine(BasePath, ToLocalSeparators(Installer));
 
         public bool CanBuildInstallationKit()
         {
