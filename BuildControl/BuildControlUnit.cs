@@ -69,9 +69,10 @@ namespace Garvotia.MelraVia.BuildControl
         }
 
         /// <summary>
-        /// A path from a build file, written with either separator, in the platform's form.
+        /// A path from a build or solution file, written with either separator, in the platform's
+        /// form.
         /// </summary>
-        protected static string ToLocalSeparators(string path) => path.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar);
+        internal static string ToLocalSeparators(string path) => path.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar);
 
         /// <summary>
         /// The Name attributes of the child elements <paramref name="childName"/>.

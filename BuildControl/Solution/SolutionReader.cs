@@ -54,7 +54,7 @@ namespace Garvotia.MelraVia.BuildControl.Solution
                         TypeGuid = project.Groups["type"].Value,
                         Name = project.Groups["name"].Value,
                         RelativePath = path,
-                        FullPath = Path.GetFullPath(Path.Combine(folder, path.Replace('\\', Path.DirectorySeparatorChar))),
+                        FullPath = Path.GetFullPath(Path.Combine(folder, BuildControlUnit.ToLocalSeparators(path))),
                         ProjectGuid = project.Groups["guid"].Value
                     });
                 }
