@@ -88,8 +88,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             }
 
             // Sorting the default view sorts the list the ListView shows without reordering the
-            // underlying collection.
+            // underlying collection. A dialog opened without stats has no source and so no view.
             var view = CollectionViewSource.GetDefaultView(this.c_list.ItemsSource);
+            if (view == null) return;
             view.SortDescriptions.Clear();
             view.SortDescriptions.Add(new SortDescription(bindingName, this.m_sortDirection));
         }
