@@ -75,7 +75,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension.OutputWindow
           }
           else
           {
-            if (text.Contains("Building component"))
+            // A build line that the pattern misses stops only a debugger that is already
+            // attached; without one, Break would ask for a debugger in the middle of rendering.
+            if (text.Contains("Building component") && System.Diagnostics.Debugger.IsAttached)
               System.Diagnostics.Debugger.Break();
 
             var classification = m_registry.GetClassificationType("autobuild.information");
