@@ -541,11 +541,20 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                 {
                     ok = false;
                     // When StopOnError is set, the shared token is cancelled so running component
-                    // builds can stop, and no further components start. Otherwise a failure only
-                    // clears ok and the loop continues.
+                    // builds can stop, no further components start, and the running ones are
+                    // waited for, so none outlives the token source or overlaps the next build.
+                    // Their cancellation is expected here; any other fault is passed up. Otherwise a
+                    // failure only clears ok and the loop continues.
                     if (m_settings.StopOnError)
                     {
                         m_cancellation.Cancel();
+                        try
+                        {
+                            Task.WaitAll(tasks.ToArray());
+                        }
+                        catch (AggregateException e) when (e.Flatten().InnerExceptions.All(x => x is OperationCanceledException))
+                        {
+                        }
                         break;
                     }
                 }
