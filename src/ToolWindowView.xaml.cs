@@ -91,10 +91,17 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         // will partially expand tree to show an item
         private void BringItemIntoView(BuildItemVM buildItem)
         {
-            // Looks through each top-level container; a call that finds nothing has no effect.
+            // Looks through each top-level container, which is itself the item's container when the
+            // item sits at the root level; a call that finds nothing has no effect.
             for (int i = 0; i < c_tree.Items.Count; i++)
             {
                 TreeViewItem containerForItem = c_tree.ItemContainerGenerator.ContainerFromIndex(i) as TreeViewItem;
+                if (containerForItem != null && c_tree.Items[i] == buildItem)
+                {
+                    containerForItem.BringIntoView();
+                    containerForItem.IsSelected = true;
+                    return;
+                }
                 BringItemIntoView(containerForItem, buildItem);
             }
         }
