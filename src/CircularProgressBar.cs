@@ -165,8 +165,12 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             Style star = TryFindResource("StarContainerStyle") as Style;
             Style pathStar = TryFindResource("StarStyle") as Style;
             if (IsIndeterminate) pathStar = TryFindResource("AltStarStyle") as Style;
-            // The old stars and their storyboards are dropped before a rebuild; the old
-            // storyboards are not stopped here.
+            // The old storyboards are removed from their stars, which stops their clocks, and the
+            // old stars are dropped before a rebuild.
+            foreach (var anim in m_starAnimations)
+            {
+                anim.Item1.Remove(anim.Item2);
+            }
             parent.Children.Clear();
             m_starAnimations.Clear();
 
