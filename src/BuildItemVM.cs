@@ -739,10 +739,12 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                     return;
                 }
 
-                // Both formats are placed so programs that only accept plain text can paste too;
-                // the second call replaces the clipboard contents.
-                Clipboard.SetText(stats, TextDataFormat.CommaSeparatedValue);
-                Clipboard.SetText(stats, TextDataFormat.Text);
+                // Both formats are placed in one data object so programs that only accept plain
+                // text can paste too.
+                var data = new DataObject();
+                data.SetText(stats, TextDataFormat.CommaSeparatedValue);
+                data.SetText(stats, TextDataFormat.Text);
+                Clipboard.SetDataObject(data, true);
                 MessageBox.Show("Warning stats successfully copied to clipboard");
             }
             catch (Exception ex)
