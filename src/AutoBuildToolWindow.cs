@@ -126,23 +126,23 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 		private void resumeBuildCommand_BeforeQueryStatus(object sender, EventArgs e)
 		{
 			var cmd = (Microsoft.VisualStudio.Shell.OleMenuCommand)sender;
-			// Unlike the other status handlers, this does not check m_vm for null, so it relies on
-			// Initialize having built the view model.
-			cmd.Enabled = !m_vm.IsBuilding && m_vm.Root != null && (m_vm.Root.BuildStatus == BuildStatus.Waiting || m_vm.Root.BuildStatus == BuildStatus.Error);
+			cmd.Enabled = m_vm != null && !m_vm.IsBuilding && m_vm.Root != null && (m_vm.Root.BuildStatus == BuildStatus.Waiting || m_vm.Root.BuildStatus == BuildStatus.Error);
 		}
 
 		protected override void Initialize()
         {
             try
             {
-                // Initialize swallows every exception, so m_vm can stay null; the status handlers
-                // check it, while several command handlers do not.
+                // A failure is shown and the window still opens, so m_vm can stay null; the status
+                // handlers check it, while several command handlers do not.
                 m_vm = new ToolWindowVM(this, AutoBuildSettings.Settings);
                 ((ToolWindowView)Content).DataContext = m_vm;
                 m_vm.Initialize();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Failed to initialize the tool window: " + ex.Message, "AutoBuild", MessageBoxButton.OK,
+                    MessageBoxImage.Error);
             }
             // Runs after the view model exists, whether or not its setup threw.
             base.Initialize();
@@ -291,7 +291,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                         if (!comp.HasSolutionFile)
                             continue;
 
-                        if (comp.SolutionFile == fileName)
+                        if (string.Equals(comp.SolutionFile, fileName, StringComparison.CurrentCultureIgnoreCase))
                         {
                             toBuild.Add(comp);
                         }
