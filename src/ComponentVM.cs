@@ -195,13 +195,14 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             else
             {
                 this.m_buildWarningCount = s.Count;
-                // Notifications are raised only when stats exist, so a component whose stats are
-                // gone keeps showing its old count.
-                this.OnPropertyChanged(() => this.BuildWarningCount);
-                this.OnPropertyChanged(() => this.Icon);
-                this.OnPropertyChanged(() => this.HasBuildWarnings);
-                this.OnPropertyChanged(() => this.TopBuildWarnings);
             }
+
+            // Notifications are raised in both cases, so a component whose stats are gone stops
+            // showing its old count.
+            this.OnPropertyChanged(() => this.BuildWarningCount);
+            this.OnPropertyChanged(() => this.Icon);
+            this.OnPropertyChanged(() => this.HasBuildWarnings);
+            this.OnPropertyChanged(() => this.TopBuildWarnings);
 
             // The parent recomputes its total from its children, so the count has to be set before
             // this call.
