@@ -61,8 +61,8 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         {
             var existing = ((RootFile)m_unit).FileName;
             // Both paths are made full first, so relative and absolute forms of the same file
-            // match; the comparison is still case-sensitive.
-            if (Path.GetFullPath(rootFile) == Path.GetFullPath(existing))
+            // match, and letter case is ignored as the file system does.
+            if (string.Equals(Path.GetFullPath(rootFile), Path.GetFullPath(existing), StringComparison.OrdinalIgnoreCase))
             {
                 return IsUpToDateRecursively();
             }
