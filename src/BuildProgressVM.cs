@@ -164,7 +164,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         /// A new command object on every read; CanExecute depends on IsDocked, which is why
         /// IsDocked forces a requery when it changes.
         /// </summary>
-        public ICommand DetatchCommand => new RelayCommand(this.Detach, () => this.IsDocked);
+        public ICommand DetachCommand => new RelayCommand(this.Detach, () => this.IsDocked);
 
         public bool IsDocked
         {

@@ -260,16 +260,14 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             }
         }
 
-        public bool ParallelBuid
+        public bool ParallelBuild
         {
             get { return this.m_settings.ParallelBuild; }
             set
             {
                 if (this.m_settings.ParallelBuild == value) return;
                 this.m_settings.ParallelBuild = value;
-                // The notification name must match the property name exactly, misspelling
-                // included, or the binding will not refresh.
-                this.OnPropertyChanged("ParallelBuid");
+                this.OnPropertyChanged("ParallelBuild");
             }
         }
 
