@@ -44,7 +44,7 @@ namespace Garvotia.MelraVia.BuildControl
         /// name is a warning, a dependency after its dependent in tree order is an error unless
         /// AllowOutOfOrderBuildDependencies, and a cycle is an error.
         /// </summary>
-        public bool ReadAndAnalyzeDepenencies(TfsWorkspace tfs, BuildControlArguments args, IBuildControlReporter reporter, IProgressReporter progress)
+        public bool ReadAndAnalyzeDependencies(TfsWorkspace tfs, BuildControlArguments args, IBuildControlReporter reporter, IProgressReporter progress)
         {
             var all = AllComponents().ToList();
             var loaded = all.Where(c => c.LoadedCorrectly).ToList();

@@ -468,13 +468,13 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             Log.ShowStatusMessage("Analyzing dependencies...");
             // Parallel order comes from the analysed dependency graph, not from tree order. If
             // analysis fails, nothing is built.
-            var ok = Root.RootFile.ReadAndAnalyzeDepenencies(this.TfsWorkspace, args, this, this);
+            var ok = Root.RootFile.ReadAndAnalyzeDependencies(this.TfsWorkspace, args, this, this);
             if (!ok) return false;
 
             var comps = componentVMs.Select(c => c.ComponentFile).ToList();
             // Computes the path lengths that the ordering below relies on, so it must run before
             // the loop.
-            DependencyGraphUtils.CalsPathLengths(comps);
+            DependencyGraphUtils.CalcPathLengths(comps);
 
             BuildProgress.Restart(commands.ToString(), componentVMs.Count);
             foreach (var com in componentVMs)

@@ -12,7 +12,7 @@ namespace Garvotia.MelraVia.BuildControl.Utils
         /// Sets DependingOnThisMaxPathLength of each given component: 0 when none of them depends
         /// on it, else 1 + the largest value among those that do. The graph must have no cycle.
         /// </summary>
-        public static void CalsPathLengths(IList<ComponentFile> components)
+        public static void CalcPathLengths(IList<ComponentFile> components)
         {
             var lengths = new Dictionary<ComponentFile, int>();
             int Length(ComponentFile component)

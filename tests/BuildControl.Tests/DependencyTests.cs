@@ -17,7 +17,7 @@ namespace Garvotia.MelraVia.BuildControl.Tests
                 var reporter = new RecordingReporter();
                 var root = tree.WriteProduct(reporter, components);
                 var args = new BuildControlArguments { AllowOutOfOrderBuildDependencies = allowOutOfOrder };
-                var ok = root.ReadAndAnalyzeDepenencies(null, args, reporter, reporter);
+                var ok = root.ReadAndAnalyzeDependencies(null, args, reporter, reporter);
                 return (ok, reporter, root.Subsystems[0].Modules[0].Components);
             }
         }
@@ -43,7 +43,7 @@ namespace Garvotia.MelraVia.BuildControl.Tests
                 var root = tree.WriteProduct(reporter, ("Common", "", ""), ("Parser", "", ""));
                 tree.Write("S/M/Parser/build.abc", "<Component Solution='Parser.sln'>" + DependsOn("Common") + "</Component>");
 
-                Assert.True(root.ReadAndAnalyzeDepenencies(null, new BuildControlArguments(), reporter, reporter));
+                Assert.True(root.ReadAndAnalyzeDependencies(null, new BuildControlArguments(), reporter, reporter));
 
                 var components = root.Subsystems[0].Modules[0].Components;
                 Assert.Equal(new[] { components[0] }, components[1].Dependencies);
@@ -86,7 +86,7 @@ namespace Garvotia.MelraVia.BuildControl.Tests
             var chain = Components(3);
             chain[1].Dependencies.Add(chain[0]);
             chain[2].Dependencies.Add(chain[1]);
-            DependencyGraphUtils.CalsPathLengths(chain);
+            DependencyGraphUtils.CalcPathLengths(chain);
             Assert.Equal(new[] { 2, 1, 0 }, chain.Select(c => c.DependingOnThisMaxPathLength));
 
             // A diamond, top depending on left and right, both depending on bottom, and a longer
@@ -96,11 +96,11 @@ namespace Garvotia.MelraVia.BuildControl.Tests
             d[2].Dependencies.Add(d[0]);
             d[3].Dependencies.AddRange(new[] { d[1], d[2] });
             d[4].Dependencies.Add(d[2]);
-            DependencyGraphUtils.CalsPathLengths(d);
+            DependencyGraphUtils.CalcPathLengths(d);
             Assert.Equal(new[] { 2, 1, 1, 0, 0 }, d.Select(c => c.DependingOnThisMaxPathLength));
 
             // Only the given components count: without top, left has no dependent.
-            DependencyGraphUtils.CalsPathLengths(d.Take(3).ToList());
+            DependencyGraphUtils.CalcPathLengths(d.Take(3).ToList());
             Assert.Equal(new[] { 1, 0, 0 }, d.Take(3).Select(c => c.DependingOnThisMaxPathLength));
         }
     }
