@@ -66,11 +66,11 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             var mcs = GetService(typeof(IMenuCommandService)) as Microsoft.VisualStudio.Shell.OleMenuCommandService;
             if (mcs != null)
             {
-                var showMyToolWindowCommandID = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.showConfigWindow);
-                var showMyToolWindowCommand = new MenuCommand(ShowConfigWindow, showMyToolWindowCommandID);
+                var showConfigWindowCommandID = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.showConfigWindow);
+                var showConfigWindowCommand = new MenuCommand(ShowConfigWindow, showConfigWindowCommandID);
                 // The config command uses a plain MenuCommand with no status handler, so it stays
                 // enabled even while a build runs.
-                mcs.AddCommand(showMyToolWindowCommand);
+                mcs.AddCommand(showConfigWindowCommand);
 
                 var buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.buildSelected);
                 var buildCommand = new Microsoft.VisualStudio.Shell.OleMenuCommand(BuildSelected, buildCommandId);
@@ -195,8 +195,8 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             if (m_vm.Root == null)
                 return;
 
-            var DTE = GarvotiaPackage.GetDTE();
-            if (DTE == null || DTE.Solution == null)
+            var dte = GarvotiaPackage.GetDTE();
+            if (dte == null || dte.Solution == null)
                 return;
 
             cmd.Enabled = true;
@@ -395,8 +395,8 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             if (dte.Solution != null)
                 openedSolution = dte.Solution.FullName;
 
-            BuildItemVM match1 = null;
-            BuildItemVM match2 = null;
+            BuildItemVM solutionMatch = null;
+            BuildItemVM projectMatch = null;
 
             foreach (var comp in m_vm.Root.DepthFirst().OfType<ComponentVM>())
             {
@@ -405,15 +405,15 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
                 // If several components match, the last one in depth-first order wins.
                 if (string.Equals(comp.SolutionFile, openedSolution, StringComparison.CurrentCultureIgnoreCase))
-                    match1 = comp;
+                    solutionMatch = comp;
 
                 if (string.Equals(comp.SolutionFile, currentProj, StringComparison.CurrentCultureIgnoreCase))
-                    match2 = comp;
+                    projectMatch = comp;
             }
 
             // A component for the open solution takes priority over one matched through the active
             // document's project.
-            return match1 ?? match2;
+            return solutionMatch ?? projectMatch;
         }
 
         private void ShowConfigWindow(object sender, EventArgs e)

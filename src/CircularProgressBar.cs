@@ -162,9 +162,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
         private void InitializeStars(Panel parent)
         {
-            Style star = TryFindResource("StarContainerStyle") as Style;
-            Style pathStar = TryFindResource("StarStyle") as Style;
-            if (IsIndeterminate) pathStar = TryFindResource("AltStarStyle") as Style;
+            Style starContainerStyle = TryFindResource("StarContainerStyle") as Style;
+            Style starStyle = TryFindResource("StarStyle") as Style;
+            if (IsIndeterminate) starStyle = TryFindResource("AltStarStyle") as Style;
             // The old storyboards are removed from their stars, which stops their clocks, and the
             // old stars are dropped before a rebuild.
             foreach (var anim in m_starAnimations)
@@ -176,9 +176,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
             for (int i = 0; i < NumStars; i++)
             {
-                Canvas star_element = new Canvas
+                Canvas starContainer = new Canvas
                 {
-                    Style = star,
+                    Style = starContainerStyle,
                     RenderTransformOrigin = new Point(0.5, 0.5),
                     RenderTransform = new RotateTransform(i * (360.0 / NumStars)),
                 };
@@ -189,13 +189,13 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
                 var path = new Path
                 {
-                    Style = pathStar,
+                    Style = starStyle,
                     RenderTransform = transform
                 };
 
-                star_element.Children.Add(path);
+                starContainer.Children.Add(path);
 
-                parent.Children.Add(star_element);
+                parent.Children.Add(starContainer);
                 BeginSpinning(path, i);
             }
         }

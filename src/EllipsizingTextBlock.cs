@@ -108,22 +108,22 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         private string TrimText(string text)
         {
             // We occasionally get text with no rendered size.
-            double widthOfComboBox = ActualWidth;
+            double widthOfControl = ActualWidth;
             // Before the first layout the width can be NaN, and then every comparison below would
             // be false.
-            if (double.IsNaN(widthOfComboBox))
+            if (double.IsNaN(widthOfControl))
                 return text;
 
             // If the text fits fully, just use it unmodified.
             double actualWidth = GetWidthOfText(text);
-            if (actualWidth <= widthOfComboBox)
+            if (actualWidth <= widthOfControl)
                 return text;
 
             // Estimate how many characters we need to lop off, and then move forward one at a time until we get a good fit.
-            double widthOfMInTable = GetWidthOfText("m");
+            double widthOfM = GetWidthOfText("m");
             // "m" is usually the widest letter, so this guess tends to be low, and the loop only
             // ever moves forward from it.
-            int initialGuess = (int)Math.Floor((actualWidth - widthOfComboBox) / widthOfMInTable);
+            int initialGuess = (int)Math.Floor((actualWidth - widthOfControl) / widthOfM);
 
             // If every suffix is still too wide, the loop ends and falls through to the
             // last-character result below.
@@ -135,7 +135,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                 string shortenedText = "…" + text.Substring(i);
                 double shortenedTextWidth = GetWidthOfText(shortenedText);
 
-                if (shortenedTextWidth <= widthOfComboBox) return shortenedText;
+                if (shortenedTextWidth <= widthOfControl) return shortenedText;
             }
 
             // Nothing fit, return the last character

@@ -184,13 +184,13 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                 var menuToolWin = new MenuCommand(ShowToolWindow_MenuItemSelected, toolwndCommandID);
                 mcs.AddCommand(menuToolWin);
 
-                var showMyToolWindowCommandID = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.showConfigWindow);
-                var showMyToolWindowCommand = new MenuCommand(ShowConfigWindow_MenuItemSelected, showMyToolWindowCommandID);
-                mcs.AddCommand(showMyToolWindowCommand);
+                var showConfigWindowCommandID = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.showConfigWindow);
+                var showConfigWindowCommand = new MenuCommand(ShowConfigWindow_MenuItemSelected, showConfigWindowCommandID);
+                mcs.AddCommand(showConfigWindowCommand);
 
-				var buildToEndCommand = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.buildToEnd);
-				var buildToEnd = new MenuCommand(BuildToEnd_MenuItemSelected, buildToEndCommand);
-				mcs.AddCommand(buildToEnd);
+				var buildToEndCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.buildToEnd);
+				var buildToEndCommand = new MenuCommand(BuildToEnd_MenuItemSelected, buildToEndCommandId);
+				mcs.AddCommand(buildToEndCommand);
 
 				var buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.buildCurrentSolution);
                 var buildCommand = new OleMenuCommand(BuildCurrentSolution_MenuItemSelected, buildCommandId);
