@@ -48,7 +48,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             // Zero-based index into the 16x16 strip of resource 301, so 1 picks the second image.
             this.BitmapIndex = 1;
 
-            this.ToolBar = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.autobuildToolbar);
+            this.ToolBar = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.autobuildToolbar);
             this.ToolBarLocation = (int)Microsoft.VisualStudio.Shell.Interop.VSTWT_LOCATION.VSTWT_TOP;
             this.Content = new ToolWindowView();
             Instance = this;
@@ -66,45 +66,45 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             var mcs = GetService(typeof(IMenuCommandService)) as Microsoft.VisualStudio.Shell.OleMenuCommandService;
             if (mcs != null)
             {
-                var showConfigWindowCommandID = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.showConfigWindow);
+                var showConfigWindowCommandID = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.showConfigWindow);
                 var showConfigWindowCommand = new MenuCommand(ShowConfigWindow, showConfigWindowCommandID);
                 // The config command uses a plain MenuCommand with no status handler, so it stays
                 // enabled even while a build runs.
                 mcs.AddCommand(showConfigWindowCommand);
 
-                var buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.buildSelected);
+                var buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.buildSelected);
                 var buildCommand = new Microsoft.VisualStudio.Shell.OleMenuCommand(BuildSelected, buildCommandId);
                 // Build and Install share one status handler: both need a selected item and no
                 // build in progress.
                 buildCommand.BeforeQueryStatus += buildCommand_BeforeQueryStatus;
                 mcs.AddCommand(buildCommand);
 
-                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.resumeBuild);
+                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.resumeBuild);
                 buildCommand = new Microsoft.VisualStudio.Shell.OleMenuCommand(ResumeBuild, buildCommandId);
                 buildCommand.BeforeQueryStatus += resumeBuildCommand_BeforeQueryStatus;
                 mcs.AddCommand(buildCommand);
 
-                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.installSelected);
+                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.installSelected);
                 buildCommand = new Microsoft.VisualStudio.Shell.OleMenuCommand(InstallSelected, buildCommandId);
                 buildCommand.BeforeQueryStatus += buildCommand_BeforeQueryStatus;
                 mcs.AddCommand(buildCommand);
 
-                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.cancelBuild);
+                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.cancelBuild);
                 buildCommand = new Microsoft.VisualStudio.Shell.OleMenuCommand(CancelBuild, buildCommandId);
                 buildCommand.BeforeQueryStatus += cancelCommand_BeforeQueryStatus;
                 mcs.AddCommand(buildCommand);
 
-                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.buildCurrentSolution);
+                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.buildCurrentSolution);
                 buildCommand = new Microsoft.VisualStudio.Shell.OleMenuCommand(BuildCurrentSolution, buildCommandId);
                 buildCommand.BeforeQueryStatus += buildCurrentSolution_BeforeQueryStatus;
                 mcs.AddCommand(buildCommand);
 
-                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.buildCurrentComponent);
+                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.buildCurrentComponent);
                 buildCommand = new Microsoft.VisualStudio.Shell.OleMenuCommand(BuildCurrentComponent, buildCommandId);
                 buildCommand.BeforeQueryStatus += buildCurrentComponent_BeforeQueryStatus;
                 mcs.AddCommand(buildCommand);
 
-                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.selectCurrentComponent);
+                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.selectCurrentComponent);
                 buildCommand = new Microsoft.VisualStudio.Shell.OleMenuCommand(NavigateToCurrentComponent, buildCommandId);
                 buildCommand.BeforeQueryStatus += navigateToCurrentComponent_BeforeQueryStatus;
                 mcs.AddCommand(buildCommand);

@@ -597,7 +597,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         {
             foreach (BuildItemVM child in DepthFirst())
             {
-                if (child is ComponentVM && ((ComponentVM)child).HasBuildWarnings)
+                if (child is ComponentVM component && component.HasBuildWarnings)
                 {
                     child.ExpandToRoot();
                 }

@@ -67,7 +67,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         /// Zero components gives 0 rather than dividing by zero; for example 3 built of 12 gives
         /// 0.25.
         /// </summary>
-        public double Progress => this.Total == 0 ? 0 : (double)this.NumBuilt / (double)this.Total;
+        public double Progress => this.Total == 0 ? 0 : (double)this.NumBuilt / this.Total;
 
         public int NumBuilt
         {

@@ -59,10 +59,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             // previous value.
             try
             {
-                var cFile = (ComponentFile) m_unit;
-                if (!string.IsNullOrWhiteSpace(cFile.SolutionFile))
+                if (!string.IsNullOrWhiteSpace(ComponentFile.SolutionFile))
                 {
-                    var sol = new SolutionReader(cFile.SolutionFile);
+                    var sol = new SolutionReader(ComponentFile.SolutionFile);
                     sol.Read();
                     this.Configurations = sol.SolutionConfigurationPlatforms.Select(c => c.Configuration).Distinct().ToList();
                 }
@@ -113,7 +112,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                 cancellationToken.ThrowIfCancellationRequested();
 
                 Thread.Sleep(4);
-                var r = ((ComponentFile)m_unit).ProcessUnit(
+                var r = ComponentFile.ProcessUnit(
                     commands,
                     GetTargetDir(Path.GetDirectoryName(this.m_unit.FileName)),
                     config,
@@ -180,14 +179,14 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
         protected override void ShowBuildWarnings()
         {
-            var s = ((ComponentFile) m_unit).WarningStatistics;
+            var s = ComponentFile.WarningStatistics;
             var w = new BuildWarningDialog(this.DisplayName, s);
             w.Show();
         }
 
         private void UpdateWarningStats()
         {
-            var s = ((ComponentFile) m_unit).WarningStatistics;
+            var s = ComponentFile.WarningStatistics;
             if (s == null)
             {
                 this.m_buildWarningCount = 0;
@@ -213,7 +212,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         {
             get
             {
-                var s = ((ComponentFile) m_unit).WarningStatistics;
+                var s = ComponentFile.WarningStatistics;
                 if (s == null)
                 {
                     return new string[0];
@@ -231,7 +230,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
         public bool ExportWarningStatsCsv(TextWriter writer, bool includeHeaders)
         {
-            var s = ((ComponentFile) m_unit).WarningStatistics;
+            var s = ComponentFile.WarningStatistics;
             if (s != null)
             {
                 s.ExportEntries(writer, includeHeaders);
@@ -252,8 +251,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         {
             get
             {
-                var c = (ComponentFile) m_unit;
-                return c.SolutionFile;
+                return ComponentFile.SolutionFile;
             }
         }
 

@@ -180,31 +180,31 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             if (null != mcs)
             {
                 // Create the command for the tool window
-                var toolwndCommandID = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.ShowToolWindow);
+                var toolwndCommandID = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.ShowToolWindow);
                 var menuToolWin = new MenuCommand(ShowToolWindow_MenuItemSelected, toolwndCommandID);
                 mcs.AddCommand(menuToolWin);
 
-                var showConfigWindowCommandID = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.showConfigWindow);
+                var showConfigWindowCommandID = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.showConfigWindow);
                 var showConfigWindowCommand = new MenuCommand(ShowConfigWindow_MenuItemSelected, showConfigWindowCommandID);
                 mcs.AddCommand(showConfigWindowCommand);
 
-				var buildToEndCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.buildToEnd);
+				var buildToEndCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.buildToEnd);
 				var buildToEndCommand = new MenuCommand(BuildToEnd_MenuItemSelected, buildToEndCommandId);
 				mcs.AddCommand(buildToEndCommand);
 
-				var buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.buildCurrentSolution);
+				var buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.buildCurrentSolution);
                 var buildCommand = new OleMenuCommand(BuildCurrentSolution_MenuItemSelected, buildCommandId);
                 // These package commands check only for an open solution; the tool window's own
                 // handlers of the same IDs also check for a running build.
                 buildCommand.BeforeQueryStatus += (s, e) => ((OleMenuCommand)s).Enabled = HasSolutionLoaded;
                 mcs.AddCommand(buildCommand);
 
-                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.buildActiveComponent);
+                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.buildActiveComponent);
                 buildCommand = new OleMenuCommand(BuildActiveComponent_MenuItemSelected, buildCommandId);
                 buildCommand.BeforeQueryStatus += (s, e) => ((OleMenuCommand)s).Enabled = HasSolutionLoaded;
                 mcs.AddCommand(buildCommand);
 
-                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, (int)PkgCmdIDList.navigateTo);
+                buildCommandId = new CommandID(GuidList.guidGarvotiaAutoBuildCmdSet, PkgCmdIDList.navigateTo);
                 buildCommand = new OleMenuCommand(SelectActiveComponent_MenuItemSelected, buildCommandId);
                 buildCommand.BeforeQueryStatus += (s, e) => ((OleMenuCommand)s).Enabled = HasSolutionLoaded;
                 mcs.AddCommand(buildCommand);

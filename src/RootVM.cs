@@ -35,7 +35,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
         private void UpdateLocationDisplayString()
         {
-            var path = ((RootFile)m_unit).FileName;
+            var path = m_unit.FileName;
 
             LocationDisplayString = Path.GetFileName(Path.GetDirectoryName(path));
             // The folder name is shown only when it adds information; a root in a folder named
@@ -59,7 +59,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
         public bool IsFileAlreadyLoaded(string rootFile)
         {
-            var existing = ((RootFile)m_unit).FileName;
+            var existing = m_unit.FileName;
             // Both paths are made full first, so relative and absolute forms of the same file
             // match, and letter case is ignored as the file system does.
             if (string.Equals(Path.GetFullPath(rootFile), Path.GetFullPath(existing), StringComparison.OrdinalIgnoreCase))

@@ -165,9 +165,8 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         {
             if (DataContext is ToolWindowVM context)
             {
-                // The null-conditional is redundant after the type check; the event is marked
-                // handled only when a ToolWindowVM is the DataContext.
-                context?.HandleDoubleClick();
+                // The event is marked handled only when a ToolWindowVM is the DataContext.
+                context.HandleDoubleClick();
                 e.Handled = true;
             }
         }
