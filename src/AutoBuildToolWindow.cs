@@ -21,7 +21,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
     /// This class derives from the ToolWindowPane class provided from the MPF in order to use its 
     /// implementation of the IVsWindowPane interface.
     /// </summary>
-    [Guid("5B2B066A-0127-4EB1-9FBE-B2EB17E5A492")]
+    [Guid(GuidList.guidToolWindowPersistanceString)]
     public class AutoBuildToolWindow : Microsoft.VisualStudio.Shell.ToolWindowPane
     {
         ToolWindowVM m_vm;

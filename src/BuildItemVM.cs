@@ -458,7 +458,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             }
             else
             {
-                dte.ItemOperations.OpenFile(m_unit.FileName, "{00000000-0000-0000-0000-000000000000}");
+                dte.ItemOperations.OpenFile(m_unit.FileName, EnvDTE.Constants.vsViewKindPrimary);
             }
         }
 
@@ -503,7 +503,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             // the solution is already open.
             if (skipIfAlreadyOpen && IsSolutionOpen()) return;
 
-            solution.OpenSolutionFile(1, SolutionFile);
+            solution.OpenSolutionFile((uint)__VSSLNOPENOPTIONS.SLNOPENOPT_Silent, SolutionFile);
             DTE dte = m_tool.GetVsService<SDTE, DTE>();
             Debug.Assert(dte.Solution != null);
 

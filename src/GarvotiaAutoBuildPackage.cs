@@ -37,7 +37,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
     // When a project is open, the shell will read set of registry keys to determine whether
     // the VSPackage should be loaded,so the shell will automatically load the
     // VSPackage based on the presence of a project.
-    [ProvideAutoLoad("{F1536EF8-92EC-443C-9ED7-FDADF150DA82}")]
+    [ProvideAutoLoad(UIContextGuids80.SolutionExists)]
     public sealed class GarvotiaAutoBuildPackage : Package
     {
         #region Package Members

@@ -15,8 +15,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
         public const string guidGarvotiaAutoBuildCmdSetString = "1CBACEA6-311D-4725-8F28-F6D999EA3EAD";
         /// <summary>
-        /// Same value as the Guid attribute on AutoBuildToolWindow; the shell stores the window
-        /// layout under it.
+        /// The Guid of AutoBuildToolWindow; the shell stores the window layout under it.
         /// </summary>
         public const string guidToolWindowPersistanceString = "5B2B066A-0127-4EB1-9FBE-B2EB17E5A492";
 

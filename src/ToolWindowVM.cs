@@ -650,7 +650,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
             {
                 // This return code is treated as the user cancelling the save prompt. The build
                 // still goes on with whatever was saved.
-                if (rc == unchecked((int)0x8004000C))
+                if (rc == Microsoft.VisualStudio.VSConstants.OLE_E_PROMPTSAVECANCELLED)
                 {
                     Log.AppendLine("User cancelled save prompt. There may be modified files not included in the build.");
                 }

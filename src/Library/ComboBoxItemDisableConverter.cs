@@ -14,9 +14,9 @@ namespace Garvotia.MelraVia.AutoBuildExtension.Library
       {
          if (value == null)
             return null;
-         if (!(value is string))
+         if (!(value is string text))
             return false;
-         return (string)value == "*";
+         return text == BuildItemVM.ConfigurationMix;
       }
 
       public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -5,8 +5,8 @@ using Microsoft.VisualStudio.Utilities;
 namespace Garvotia.MelraVia.AutoBuildExtension.OutputWindow
 {
    /// <summary>
-   /// These names must equal the literal strings used in OutputClassifier and the keys in
-   /// ClassificationColorManager. The registry returns null for a name it does not know.
+   /// OutputClassifier and the keys in ClassificationColorManager use these names. The registry
+   /// returns null for a name it does not know.
    /// </summary>
    internal class OutputClassDefinitions
    {

@@ -37,26 +37,26 @@ namespace Garvotia.MelraVia.AutoBuildExtension.OutputWindow
         // error, warning and build-line checks, so a header that mentions "error" stays a header.
         if (text.StartsWith(" *** "))
         {
-          var classification = m_registry.GetClassificationType("autobuild.header");
+          var classification = m_registry.GetClassificationType(OutputClassDefinitions.Header);
           ret.Add(new ClassificationSpan(span, classification));
         }
         else if (text.Contains(" *** "))
         {
-          var classification1 = m_registry.GetClassificationType("autobuild.timestamp");
+          var classification1 = m_registry.GetClassificationType(OutputClassDefinitions.Timestamp);
           // The first 8 characters are taken as the timestamp and the rest as header. The span
           // must be at least 8 characters long.
           ret.Add(new ClassificationSpan(new SnapshotSpan(span.Start, 8), classification1));
-          var classification2 = m_registry.GetClassificationType("autobuild.header");
+          var classification2 = m_registry.GetClassificationType(OutputClassDefinitions.Header);
           ret.Add(new ClassificationSpan(new SnapshotSpan(span.Start.Add(8), span.End), classification2));
         }
         else if (IsError(text))
         {
-          var classification = m_registry.GetClassificationType("autobuild.error");
+          var classification = m_registry.GetClassificationType(OutputClassDefinitions.ErrorMessage);
           ret.Add(new ClassificationSpan(span, classification));
         }
         else if (IsWarning(text))
         {
-          var classification = m_registry.GetClassificationType("autobuild.warning");
+          var classification = m_registry.GetClassificationType(OutputClassDefinitions.WarningMessage);
           ret.Add(new ClassificationSpan(span, classification));
         }
         else
@@ -70,7 +70,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension.OutputWindow
           }
           else if (Regex.IsMatch(text, @"^(Generating|Linking|Compiling) Wix"))
           {
-            var classification = m_registry.GetClassificationType("autobuild.buildLine");
+            var classification = m_registry.GetClassificationType(OutputClassDefinitions.BuildLine);
             ret.Add(new ClassificationSpan(span, classification));
           }
           else
@@ -80,7 +80,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension.OutputWindow
             if (text.Contains("Building component") && System.Diagnostics.Debugger.IsAttached)
               System.Diagnostics.Debugger.Break();
 
-            var classification = m_registry.GetClassificationType("autobuild.information");
+            var classification = m_registry.GetClassificationType(OutputClassDefinitions.InfoMessage);
             ret.Add(new ClassificationSpan(span, classification));
           }
         }
@@ -107,21 +107,21 @@ namespace Garvotia.MelraVia.AutoBuildExtension.OutputWindow
          // reach this whole-line fallback.
          if (m.Groups.Count < 3)
          {
-            var classification = m_registry.GetClassificationType("autobuild.buildLine");
+            var classification = m_registry.GetClassificationType(OutputClassDefinitions.BuildLine);
             spans.Add(new ClassificationSpan(span, classification));
             return;
          }
-         var classification1 = m_registry.GetClassificationType("autobuild.buildLine");
+         var classification1 = m_registry.GetClassificationType(OutputClassDefinitions.BuildLine);
          int begin = m.Groups[2].Index;
          int end = begin + m.Groups[2].Length;
          spans.Add(new ClassificationSpan(new SnapshotSpan(span.Start, begin), classification1));
-         var classification2 = m_registry.GetClassificationType("autobuild.targetName");
+         var classification2 = m_registry.GetClassificationType(OutputClassDefinitions.TargetName);
          spans.Add(new ClassificationSpan(new SnapshotSpan(span.Start.Add(begin), span.Start.Add(end)), classification2));
          // The trailing span is skipped when the target reaches the end of the text, which avoids
          // an empty span.
          if (text.Length > end)
          {
-            var classification3 = m_registry.GetClassificationType("autobuild.buildLine");
+            var classification3 = m_registry.GetClassificationType(OutputClassDefinitions.BuildLine);
             spans.Add(new ClassificationSpan(new SnapshotSpan(span.Start.Add(end), span.End), classification3));
          }
       }
