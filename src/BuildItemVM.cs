@@ -117,9 +117,8 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 		        var childrenWithConfigurations = Children.Where(y => y.HasConfigurations).ToList();
 
 		        Configurations = (from cfg in allPossibleConfigurations
-			        let x = new { Config = cfg, Children = childrenWithConfigurations }
-			        where x.Children.TrueForAll(child => child.HasConfiguration(x.Config))
-			        select x.Config).ToList();
+			        where childrenWithConfigurations.TrueForAll(child => child.HasConfiguration(cfg))
+			        select cfg).ToList();
 	        }
 	        catch (Exception ex)
 	        {

@@ -244,14 +244,8 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
         private DoubleAnimationUsingKeyFrames CreateAnimation(double min, double max, Duration duration)
         {
-            var x = new QuadraticEase
-            {
-                EasingMode = EasingMode.EaseIn
-            };
-
-            // Each cycle jumps to max at 20% of the duration and then falls linearly back to min;
-            // the QuadraticEase above is never attached.
-            var opacity = new DoubleAnimationUsingKeyFrames
+            // Each cycle jumps to max at 20% of the duration and then falls linearly back to min.
+            return new DoubleAnimationUsingKeyFrames
             {
                 Duration = duration,
                 KeyFrames =
@@ -261,8 +255,6 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                     new LinearDoubleKeyFrame(min, KeyTime.FromPercent(1.0)),
                 },
             };
-
-            return opacity;
         }
 
         /// <summary>

@@ -258,26 +258,22 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
         private void BuildCurrentSolution_MenuItemSelected(object sender, EventArgs e)
         {
-            AutoBuildToolWindow window = GetOrCreateMainWindow();
-            window.BuildCurrentSolution();
+            GetOrCreateMainWindow().BuildCurrentSolution();
         }
 
         private void BuildActiveComponent_MenuItemSelected(object sender, EventArgs e)
         {
-            AutoBuildToolWindow window = GetOrCreateMainWindow();
-            window.BuildCurrentComponent();
+            GetOrCreateMainWindow().BuildCurrentComponent();
         }
 
         private void SelectActiveComponent_MenuItemSelected(object sender, EventArgs e)
         {
-            AutoBuildToolWindow window = GetOrCreateMainWindow();
-            window.NavigateToCurrentComponent();
+            GetOrCreateMainWindow().NavigateToCurrentComponent();
         }
 
 		private void BuildToEnd_MenuItemSelected(object sender, EventArgs e)
 		{
-			AutoBuildToolWindow window = GetOrCreateMainWindow();
-			window.BuildToEnd();
+			GetOrCreateMainWindow().BuildToEnd();
 		}
 
 		public void ShowOutputWindow()

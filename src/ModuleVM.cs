@@ -34,8 +34,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         {
             foreach (var component in module.Components)
             {
-                var componentItem = new ComponentVM(component, this, m_tool);
-                Children.Add(componentItem);
+                Children.Add(new ComponentVM(component, this, m_tool));
             }
         }
 

@@ -47,8 +47,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         {
             foreach (SubsystemFile subsystem in root.Subsystems)
             {
-                var ssVM = new SubsystemVM(subsystem, this, m_tool);
-                Children.Add(ssVM);
+                Children.Add(new SubsystemVM(subsystem, this, m_tool));
             }
 
             // Indexes are numbered in depth-first order: the root gets 1 and the first descendant

@@ -32,8 +32,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
         {
             foreach (var module in subsystem.Modules)
             {
-                var moduleItem = new ModuleVM(module, this, m_tool);
-                Children.Add(moduleItem);
+                Children.Add(new ModuleVM(module, this, m_tool));
             }
         }
 

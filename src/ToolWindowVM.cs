@@ -125,8 +125,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                 // the watcher is pointed at its base path.
                 Log.AppendLine("Error loading root file: {0}", ex.Message);
             }
-            var rootItem = new RootVM(root, this);
-            TreeRoots = new RootVM[] { rootItem };
+            TreeRoots = new RootVM[] { new RootVM(root, this) };
             m_rootFileWatcher.Path = root.BasePath;
             m_rootFileWatcher.EnableRaisingEvents = true;
             try

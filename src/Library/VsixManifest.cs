@@ -41,8 +41,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension.Library
          string path = System.Uri.UnescapeDataString(uri.Path);
          string dir = System.IO.Path.GetDirectoryName(path);
          string manifestPath = System.IO.Path.Combine(dir, "extension.vsixmanifest");
-         var manifest = new VsixManifest(manifestPath);
-         return manifest;
+         return new VsixManifest(manifestPath);
       }
    }
 }
