@@ -112,7 +112,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                 cancellationToken.ThrowIfCancellationRequested();
 
                 Thread.Sleep(4);
-                var r = ComponentFile.ProcessUnit(
+                var succeeded = ComponentFile.ProcessUnit(
                     commands,
                     GetTargetDir(Path.GetDirectoryName(this.m_unit.FileName)),
                     config,
@@ -120,7 +120,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                     this.m_tool.BuildControlReporter);
 
                 // A cancelled build is not reported as done, so it is not counted as a result.
-                if (!cancellationToken.IsCancellationRequested) this.m_tool.ReportBuildDone(this, r);
+                if (!cancellationToken.IsCancellationRequested) this.m_tool.ReportBuildDone(this, succeeded);
 
                 if (args.CollectWarningStats)
                 {
@@ -130,7 +130,7 @@ namespace Garvotia.MelraVia.AutoBuildExtension
                 // Cancellation is checked again after the warning stats are updated, so a
                 // cancelled run ends as Waiting rather than Ok or Error.
                 cancellationToken.ThrowIfCancellationRequested();
-                if (r)
+                if (succeeded)
                 {
                     this.BuildStatus = BuildStatus.Ok;
                     return true;

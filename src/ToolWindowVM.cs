@@ -962,10 +962,10 @@ namespace Garvotia.MelraVia.AutoBuildExtension
 
         public void SelectFirstSearchResult()
         {
-            var zeroth = Root?.DepthFirst().FirstOrDefault(item => item.HighlightFindings);
-            if (zeroth != null)
+            var firstResult = Root?.DepthFirst().FirstOrDefault(item => item.HighlightFindings);
+            if (firstResult != null)
             {
-                zeroth.IsSelected = true;
+                firstResult.IsSelected = true;
             }
         }
 
